@@ -182,7 +182,7 @@ namespace Garlavex
             MaxLength = 128,
             Dock = DockStyle.Fill
         };
-        internal MaintenancePasswordDialog(string caption, string account, bool setting)
+        internal MaintenancePasswordDialog(string caption, string account, bool setting = false)
         {
             Text = caption;
             StartPosition = FormStartPosition.CenterParent;
