@@ -815,6 +815,8 @@ namespace Garlavex
             var brandIcon = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 0, 10, 7) };
             using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Quaritia.Logo"))
             using (var icon = Image.FromStream(stream)) brandIcon.Image = new Bitmap(icon);
+            // Kept apart: Mono's PictureBox drops its Image when it is disposed, before brand's Disposed runs.
+            var logo = brandIcon.Image;
             var brandFont = new Font("Segoe UI", 20F, FontStyle.Bold); var labelFont = new Font("Segoe UI", 10F, FontStyle.Bold);
             var brand = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2, Margin = new Padding(0) };
             brand.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 82)); brand.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -823,7 +825,7 @@ namespace Garlavex
             brand.Controls.Add(new Label { Text = "EVVATRA", Font = brandFont, Dock = DockStyle.Fill, ForeColor = Color.FromArgb(8, 58, 102), TextAlign = ContentAlignment.BottomLeft, Margin = new Padding(0) }, 1, 0);
             brand.Controls.Add(new Label { Text = "UZAKTAN DESTEK", Font = labelFont, Dock = DockStyle.Fill, ForeColor = Color.FromArgb(33, 83, 121), Margin = new Padding(0, 2, 0, 0) }, 1, 1);
             brand.Disposed += (s, e) => {
-                brandIcon.Image.Dispose(); brandFont.Dispose(); labelFont.Dispose();
+                logo.Dispose(); brandFont.Dispose(); labelFont.Dispose();
             };
             activeList = contacts;
             var tables = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1 };
