@@ -57,13 +57,15 @@ namespace Garlavex
                     mouse_event(Wheel, 0, 0, input.Delta, UIntPtr.Zero);
                     break;
                 case "key":
-                    // Virtual-key codes fit in a byte. Modifiers go down before the key and come up
+                    // Virtual-key codes fit in a byte. Mono's KeyValue keeps the modifier bits, so
+                    // only the key code is used. Modifiers go down before the key and come up
                     // after it, in reverse order.
-                    if (input.Key <= 0 || input.Key > 0xFE) return;
+                    int key = input.Key & (int)Keys.KeyCode;
+                    if (key <= 0 || key > 0xFE) return;
                     byte[] held = new[] { input.Ctrl ? ControlKey : (byte)0, input.Alt ? AltKey : (byte)0, input.Shift ? ShiftKey : (byte)0 };
                     foreach (byte modifier in held) if (modifier != 0) keybd_event(modifier, 0, 0, UIntPtr.Zero);
-                    keybd_event((byte)input.Key, 0, 0, UIntPtr.Zero);
-                    keybd_event((byte)input.Key, 0, KeyUp, UIntPtr.Zero);
+                    keybd_event((byte)key, 0, 0, UIntPtr.Zero);
+                    keybd_event((byte)key, 0, KeyUp, UIntPtr.Zero);
                     for (int index = held.Length - 1; index >= 0; index--)
                         if (held[index] != 0) keybd_event(held[index], 0, KeyUp, UIntPtr.Zero);
                     break;
