@@ -91,6 +91,24 @@ namespace Garlavex.Tests
             Control<Button>(parent, button => button.Text == text && button.Visible && button.Enabled).PerformClick();
         }
 
+        /// <summary>Fills an InputDialog's boxes as a user types them, and presses its accept button.</summary>
+        internal static void Fill(InputDialog dialog, string value, string password = null, string name = null)
+        {
+            Get<TextBox>(dialog, "value").Text = value;
+            if (password != null) Get<TextBox>(dialog, "password").Text = password;
+            if (name != null) Get<TextBox>(dialog, "displayName").Text = name;
+            ((Button)dialog.AcceptButton).PerformClick();
+        }
+
+        /// <summary>Answers the e-mail code prompt (the one with that label, if given) with the code the relay stand-in "sent", or a wrong one.</summary>
+        internal static void AnswerCode(RelayServer relay, string email, string label = null, bool wrong = false)
+        {
+            Answer<InputDialog>(dialog => {
+                string code = relay.CodeFor(email);
+                Fill(dialog, wrong ? (code[0] == '9' ? "0" : "9") + code.Substring(1) : code);
+            }, dialog => ((Button)dialog.AcceptButton).Text == "Doğrula" && (label == null || Control<Label>(dialog, text => text.Text == label) != null));
+        }
+
         internal static RelayServer Relay()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
@@ -124,6 +142,30 @@ namespace Garlavex.Tests
             Ui.Until(() => host.State == "request", "the host is asked");
             host.Click(accept);
             Ui.Until(() => State == "view" || State == "control", "the call is accepted");
+        }
+
+        internal void Hangup(Device other)
+        {
+            Click("Kapat");
+            Ui.Until(() => State == "ready" && other.State == "ready", "both ready again");
+        }
+
+        internal string Notice { get { return Ui.Get<Label>(Form, "accountNotice").Text; } }
+
+        internal void SignUp(RelayServer relay, string email, string name)
+        {
+            Ui.Answer<InputDialog>(dialog => Ui.Fill(dialog, email, "parola123", name), dialog => dialog.Text == "EvvaTra hesabı oluştur");
+            Ui.AnswerCode(relay, email);
+            Click("Kayıt ol");
+            Ui.Until(() => Notice == "E-posta doğrulandı. Hesabınız oluşturuldu.", "signed up");
+        }
+
+        internal void SignIn(RelayServer relay, string email, string password = "parola123")
+        {
+            Ui.Answer<InputDialog>(dialog => Ui.Fill(dialog, email, password), dialog => dialog.Text == "EvvaTra hesabı");
+            Ui.AnswerCode(relay, email);
+            Click("Giriş yap");
+            Ui.Until(() => Notice == "E-posta doğrulandı. Giriş başarılı.", "signed in");
         }
 
         public void Dispose()

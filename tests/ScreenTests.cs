@@ -20,8 +20,7 @@ namespace Garlavex.Tests
                     var screen = Ui.Get<RemoteScreen>(viewer.Form, "screen");
                     var bounds = Screen.PrimaryScreen.Bounds;
                     Ui.Until(() => screen.Image != null && screen.Image.Size == bounds.Size, "the host's screen on the viewer");
-                    host.Click("Kapat");
-                    Ui.Until(() => host.State == "ready" && viewer.State == "ready", "both ready again");
+                    host.Hangup(viewer);
                     Assert.Null(screen.Image);
                 }
             });
