@@ -44,6 +44,15 @@ namespace Garlavex.Tests
                     Assert.Equal("destek@example.com bakım istiyor. Parola doğrulandı, onayınız gerekiyor.", host.Status);
                     host.Click("Kabul et");
                     Ui.Until(() => viewer.State == "view", "approved as any call");
+                    host.Hangup(viewer);
+                    Ui.Answer<MaintenanceGrantsDialog>(dialog => {
+                        var grants = Ui.Control<ListBox>(dialog, list => true);
+                        Assert.Equal("destek@example.com", grants.Items[0].ToString());
+                        grants.SelectedIndex = 0; Ui.Click(dialog, "İzni kaldır");
+                    });
+                    Ui.Get<ContextMenuStrip>(host.Form, "trayMenu").Items.Cast<ToolStripItem>().First(item => item.Text == "İzin listesi").PerformClick();
+                    Ui.Until(() => host.Notice == "Bakım izni kaldırıldı." && Ui.Get<System.Collections.IDictionary>(host.Form, "maintenance").Count == 0, "the grant removed");
+                    Ui.Until(() => authorized.Items.Cast<ListViewItem>().Any(row => ((Contact)row.Tag).ID == host.ID && row.SubItems[3].Text == "Geçici parola"), "the change published", 20);
                 }
             });
         }
