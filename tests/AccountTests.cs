@@ -92,6 +92,14 @@ namespace Garlavex.Tests
                     Ui.Answer<Form>(box => box.DialogResult = DialogResult.Yes, box => box.Text == "BT ekibinden ayrıl");
                     invite.PerformClick();
                     Ui.Until(() => !invite.Visible && Row(member, "contacts", member.ID) == null, "left the team");
+                    Ui.Answer<TeamMembersDialog>(dialog => Ui.Click(dialog, "Alt kullanıcı ekle"));
+                    Ui.Answer<InputDialog>(dialog => Ui.Fill(dialog, "iki@example.com", "parola123", "İki"), dialog => dialog.Text == "Alt kullanıcı oluştur");
+                    team.PerformClick();
+                    Ui.Until(() => Ui.Get<TeamInfo>(owner.Form, "team").Members.Select(user => user.Username).SequenceEqual(new[] { "iki@example.com" }), "a second sub-user");
+                    Ui.Answer<TeamMembersDialog>(dialog => { Ui.Control<ListBox>(dialog, list => true).SelectedIndex = 0; Ui.Click(dialog, "Kaldır"); });
+                    Ui.Answer<Form>(box => box.DialogResult = DialogResult.Yes, box => box.Text == "BT ekibi" && !(box is TeamMembersDialog));
+                    team.PerformClick();
+                    Ui.Until(() => Ui.Get<TeamInfo>(owner.Form, "team").Members.Length == 0, "the sub-user removed");
                 }
             });
         }
