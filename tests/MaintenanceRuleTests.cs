@@ -11,6 +11,9 @@ namespace Garlavex.Tests
         static readonly RSA Key = new RSACng(2048);
         const string Nonce = "0123456789abcdefghijklmnopqrstuv";
 
+        // SupportForm reads XDG_DATA_HOME once, when it is first touched: Ui sets the tests' own folder before that.
+        public MaintenanceRuleTests() { Assert.NotNull(Ui.Data); }
+
         static string PublicKey(RSA rsa)
         {
             var key = rsa.ExportParameters(false);
