@@ -41,6 +41,7 @@ namespace Garlavex
         const int MaxBatchChars = 900000;
         const int MinBatchChars = 100000;
         const long BestQuality = 75, LowestQuality = 25;
+        static readonly ImageCodecInfo Jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
         readonly Dictionary<Point, ulong> baseline = new Dictionary<Point, ulong>();
         Size baselineSize;
         long quality = BestQuality;
@@ -168,14 +169,13 @@ namespace Garlavex
         /// </summary>
         string Encode(Bitmap frame, Rectangle tile)
         {
-            ImageCodecInfo jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
             using (Bitmap part = frame.Clone(tile, PixelFormat.Format24bppRgb))
                 for (long level = quality; ; level -= 15)
                     using (MemoryStream stream = new MemoryStream())
                     using (EncoderParameters parameters = new EncoderParameters(1))
                     {
                         parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, Math.Max(5L, level));
-                        part.Save(stream, jpeg, parameters);
+                        part.Save(stream, Jpeg, parameters);
                         if (stream.Length <= MaxTileBytes || level <= 5) return Convert.ToBase64String(stream.ToArray());
                     }
         }
