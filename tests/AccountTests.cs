@@ -34,11 +34,6 @@ namespace Garlavex.Tests
             });
         }
 
-        static ListViewItem Row(Device device, string list, string id)
-        {
-            return Ui.Get<ListView>(device.Form, list).Items.Cast<ListViewItem>().FirstOrDefault(row => ((Contact)row.Tag).ID == id);
-        }
-
         [Fact]
         public void CallSavesThePeerToTheAccountWhereItIsRenamedAndDeleted()
         {
@@ -49,16 +44,16 @@ namespace Garlavex.Tests
                     viewer.SignUp(relay, "ali@example.com", "Ali");
                     viewer.Connect(host);
                     host.Hangup(viewer);
-                    Ui.Until(() => Row(viewer, "contacts", host.ID) != null, "the peer in the account's list");
-                    Assert.Equal("● Çevrimiçi", Row(viewer, "contacts", host.ID).SubItems[2].Text);
-                    Row(viewer, "contacts", host.ID).Selected = true;
+                    Ui.Until(() => viewer.Row("contacts", host.ID) != null, "the peer in the account's list");
+                    Assert.Equal("● Çevrimiçi", viewer.Row("contacts", host.ID).SubItems[2].Text);
+                    viewer.Row("contacts", host.ID).Selected = true;
                     Ui.Answer<InputDialog>(dialog => Ui.Fill(dialog, "Sunucu odası"));
                     viewer.Click("İsim ver");
-                    Ui.Until(() => Row(viewer, "contacts", host.ID).Text == "Sunucu odası", "renamed through the relay");
-                    Row(viewer, "contacts", host.ID).Selected = true;
+                    Ui.Until(() => viewer.Row("contacts", host.ID).Text == "Sunucu odası", "renamed through the relay");
+                    viewer.Row("contacts", host.ID).Selected = true;
                     Ui.Answer<Form>(box => box.DialogResult = DialogResult.Yes, box => box.Text == "Cihazı sil");
                     viewer.Click("Sil");
-                    Ui.Until(() => Row(viewer, "contacts", host.ID) == null, "deleted through the relay");
+                    Ui.Until(() => viewer.Row("contacts", host.ID) == null, "deleted through the relay");
                 }
             });
         }
@@ -74,7 +69,7 @@ namespace Garlavex.Tests
                     owner.Connect(member);
                     owner.Hangup(member);
                     var team = Ui.Get<Button>(owner.Form, "teamButton");
-                    Ui.Until(() => Row(owner, "contacts", member.ID) != null, "the owner's list");
+                    Ui.Until(() => owner.Row("contacts", member.ID) != null, "the owner's list");
                     Assert.False(team.Visible);
                     relay.SetPlan("sahip@example.com", "pro1", 2);
                     Ui.Until(() => team.Visible && team.Text == "Alt kullanıcı ekle", "the plan", 20);
@@ -88,10 +83,10 @@ namespace Garlavex.Tests
                     Ui.Until(() => invite.Visible && invite.Text == "Ekip daveti", "the invitation");
                     Ui.Answer<Form>(box => box.DialogResult = DialogResult.Yes, box => box.Text == "Ekip daveti");
                     invite.PerformClick();
-                    Ui.Until(() => invite.Text == "BT ekibim" && Row(member, "contacts", member.ID) != null, "the team's lists");
+                    Ui.Until(() => invite.Text == "BT ekibim" && member.Row("contacts", member.ID) != null, "the team's lists");
                     Ui.Answer<Form>(box => box.DialogResult = DialogResult.Yes, box => box.Text == "BT ekibinden ayrıl");
                     invite.PerformClick();
-                    Ui.Until(() => !invite.Visible && Row(member, "contacts", member.ID) == null, "left the team");
+                    Ui.Until(() => !invite.Visible && member.Row("contacts", member.ID) == null, "left the team");
                     Ui.Answer<TeamMembersDialog>(dialog => Ui.Click(dialog, "Alt kullanıcı ekle"));
                     Ui.Answer<InputDialog>(dialog => Ui.Fill(dialog, "iki@example.com", "parola123", "İki"), dialog => dialog.Text == "Alt kullanıcı oluştur");
                     team.PerformClick();

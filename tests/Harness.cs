@@ -144,6 +144,12 @@ namespace Garlavex.Tests
             Ui.Until(() => State == "view" || State == "control", "the call is accepted");
         }
 
+        /// <summary>The row of a device in one of the form's lists ("contacts" or "authorized"), or null.</summary>
+        internal ListViewItem Row(string list, string id)
+        {
+            return Ui.Get<ListView>(Form, list).Items.Cast<ListViewItem>().FirstOrDefault(row => ((Contact)row.Tag).ID == id);
+        }
+
         internal void Hangup(Device other)
         {
             Click("Kapat");

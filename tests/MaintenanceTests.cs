@@ -8,8 +8,7 @@ namespace Garlavex.Tests
     {
         static void Request(Device viewer, Device host, string password)
         {
-            var row = Ui.Get<ListView>(viewer.Form, "authorized").Items.Cast<ListViewItem>().First(item => ((Contact)item.Tag).ID == host.ID);
-            row.Selected = true;
+            viewer.Row("authorized", host.ID).Selected = true;
             Ui.Answer<MaintenancePasswordDialog>(dialog => { dialog.Controls[0].Controls.OfType<TextBox>().Single().Text = password; Ui.Click(dialog, "İstek gönder"); });
             Ui.Click(viewer.Form, "Bakım isteği gönder");
         }
@@ -35,8 +34,7 @@ namespace Garlavex.Tests
                     Assert.Equal("En az 6 karakter girin. Karakter türü serbesttir.", feedback);
                     Assert.Equal("Bakım parolasını değiştir", Ui.Get<Button>(host.Form, "maintenanceButton").Text);
                     host.Hangup(viewer);
-                    var authorized = Ui.Get<ListView>(viewer.Form, "authorized");
-                    Ui.Until(() => authorized.Items.Cast<ListViewItem>().Any(row => ((Contact)row.Tag).ID == host.ID && row.SubItems[3].Text == "Bakım parolası"), "the host in Bağlantı listesi");
+                    Ui.Until(() => viewer.Row("authorized", host.ID)?.SubItems[3].Text == "Bakım parolası", "the host in Bağlantı listesi");
                     Request(viewer, host, "yanlış-parola");
                     Ui.Until(() => viewer.Status == "Bakım parolası doğrulanamadı." && viewer.State == "ready" && host.State == "ready", "a wrong password ends the request");
                     Request(viewer, host, "bakım-123");
@@ -52,7 +50,7 @@ namespace Garlavex.Tests
                     });
                     Ui.Get<ContextMenuStrip>(host.Form, "trayMenu").Items.Cast<ToolStripItem>().First(item => item.Text == "İzin listesi").PerformClick();
                     Ui.Until(() => host.Notice == "Bakım izni kaldırıldı." && Ui.Get<System.Collections.IDictionary>(host.Form, "maintenance").Count == 0, "the grant removed");
-                    Ui.Until(() => authorized.Items.Cast<ListViewItem>().Any(row => ((Contact)row.Tag).ID == host.ID && row.SubItems[3].Text == "Geçici parola"), "the change published", 20);
+                    Ui.Until(() => viewer.Row("authorized", host.ID)?.SubItems[3].Text == "Geçici parola", "the change published", 20);
                 }
             });
         }

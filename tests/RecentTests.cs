@@ -16,8 +16,7 @@ namespace Garlavex.Tests
                 using (var viewer = new Device(relay)) {
                     viewer.Connect(host);
                     host.Hangup(viewer);
-                    var list = Ui.Get<ListView>(viewer.Form, "contacts");
-                    ListViewItem Row() => list.Items.Cast<ListViewItem>().FirstOrDefault(row => ((Contact)row.Tag).ID == host.ID);
+                    ListViewItem Row() => viewer.Row("contacts", host.ID);
                     string Saved() => File.ReadAllText(Path.Combine(Ui.Data, "Garlavex", "UzaktanDestek", "recent.json"));
                     Ui.Until(() => Row() != null, "the call in Son bağlantılar");
                     Assert.NotEqual("", Row().SubItems[3].Text);
