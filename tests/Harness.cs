@@ -121,9 +121,9 @@ namespace Garlavex.Tests
     sealed class Device : IDisposable
     {
         internal readonly SupportForm Form;
-        internal Device(RelayServer relay)
+        internal Device(RelayServer relay, string address = null)
         {
-            Form = new SupportForm(new RelayApi(new[] { relay.Address }));
+            Form = new SupportForm(new RelayApi(new[] { address ?? relay.Address }));
             Form.Show();
             Ui.Until(() => Reply != null, "registration");
         }

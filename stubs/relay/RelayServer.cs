@@ -54,7 +54,9 @@ namespace Garlavex.Relay
         internal RelayServer(int port)
         {
             Address = "http://127.0.0.1:" + port + "/";
-            listener.Prefixes.Add(Address);
+            // The wildcard host answers on every address of the machine, whatever host name the
+            // request uses, so that a copy on another machine can reach it too.
+            listener.Prefixes.Add("http://+:" + port + "/");
             listener.Start();
             new Thread(Listen) { IsBackground = true, Name = "Relay listener" }.Start();
         }
