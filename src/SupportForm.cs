@@ -549,6 +549,9 @@ namespace Garlavex
             } catch (InvalidOperationException exception) {
                 if (operationGeneration != generation || closing) return;
                 if (ReferenceEquals(action, pending)) pending = null;
+                // A refused offer or accept closes the stream it opened and deletes its part file,
+                // so that pressing the button again starts clean.
+                if (action != null && (action.Action == "offerFile" || action.Action == "acceptFile")) EndFileStreams();
                 // A failed maintenance publish rolls the local credential back to what it was
                 // before the edit: removed if new, restored if changed. The rollback is then
                 // saved.
