@@ -106,7 +106,7 @@ namespace Garlavex
             using (StringContent content = new StringContent(serializer.Serialize(request), Encoding.UTF8, "application/json"))
             using (HttpResponseMessage response = await client.PostAsync(address, content))
             {
-                if ((int)response.StatusCode == 413) throw new RequestTooLargeException();
+                if (response.StatusCode == HttpStatusCode.RequestEntityTooLarge) throw new RequestTooLargeException();
                 response.EnsureSuccessStatusCode();
                 Reply reply = serializer.Deserialize<Reply>(await response.Content.ReadAsStringAsync());
                 // Everything that is not a refusal, bad JSON included, goes on as it comes, so that

@@ -793,10 +793,10 @@ namespace Garlavex
                 // "--apply-update" runs only the update step and exits without starting the UI.
                 // "--finish-update" finishes the update first. Its arguments are then not passed
                 // on to RelayApi.
-                if (args.Length > 0 && args[0] == "--apply-update") {
+                if (args.Length > 0 && args[0] == PortableUpdate.ApplyMode) {
                     PortableUpdate.Apply(args); return;
                 }
-                bool updated = args.Length > 0 && args[0] == "--finish-update";
+                bool updated = args.Length > 0 && args[0] == PortableUpdate.FinishMode;
                 if (updated) PortableUpdate.Finish(args);
                 var api = new RelayApi(updated ? new string[0] : args);
                 using (var instance = new SingleInstance()) {
