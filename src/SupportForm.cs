@@ -483,8 +483,8 @@ namespace Garlavex
                 if (emailFlow || (action != null && action.Action == "emailConfirm" && !string.IsNullOrEmpty(reply.EmailChallenge))) {
                     if (string.IsNullOrEmpty(reply.EmailChallenge) || (emailFlow && string.IsNullOrEmpty(reply.EmailAddress)))
                         throw new InvalidOperationException("Sunucu e-posta doğrulaması başlatmadı. Sunucu sürümünü kontrol edin.");
-                    string address = emailFlow ? reply.EmailAddress : action.EmailAddress; bool signup = action.SigningUp; int operationID = operationGeneration; string messageForDevelopment = reply.Notice;
-                    BeginInvoke(new Action(() => PromptEmailCode(reply.EmailChallenge, address, signup, operationID, messageForDevelopment)));
+                    string address = emailFlow ? reply.EmailAddress : action.EmailAddress;
+                    BeginInvoke(new Action(() => PromptEmailCode(reply.EmailChallenge, address, action.SigningUp, operationGeneration, reply.Notice)));
                     return;
                 }
                 // Account actions must leave Username in the expected state. It is empty after
@@ -1169,7 +1169,7 @@ namespace Garlavex
         {
             bool connected = InCall && current.State != "request"; bool signedIn = accountDisplay.Length > 0;
             home.Visible = !connected; screen.Visible = connected;
-            login.Visible = signup.Visible = !InCall && !signedIn; accountName.Visible = signout.Visible = InCall ? false : signedIn;
+            login.Visible = signup.Visible = !InCall && !signedIn; accountName.Visible = signout.Visible = !InCall && signedIn;
             login.Enabled = signup.Enabled = signout.Enabled = current != null && pending == null;
             string name = current == null || string.IsNullOrEmpty(current.DisplayName) ? accountDisplay : current.DisplayName;
             accountName.Text = ShortAccount(name);
@@ -1177,7 +1177,7 @@ namespace Garlavex
             string badge = plan == "pro1" ? "Pro 1" : plan == "pro2" ? "Pro 2" : plan == "pro3" ? "Pro 3" : "Normal";
             accountState.Text = signedIn ? "Hesap açık · " + name : "Misafir";
             packageBadge.Text = "Paket: " + badge; packageBadge.Visible = !InCall;
-            teamButton.Visible = !InCall && signedIn != false && team != null && (team.Capacity > 0 || (team.Members!=null && team.Members.Length>0) || !string.IsNullOrEmpty(team.Owner)); teamButton.Text = team != null && !string.IsNullOrEmpty(team.Owner) ? team.Accepted ? "BT ekibim" : "Ekip daveti" : team != null && team.Capacity>0 ? "Alt kullanıcı ekle" : "Alt kullanıcılar";
+            teamButton.Visible = !InCall && signedIn && team != null && (team.Capacity > 0 || (team.Members!=null && team.Members.Length>0) || !string.IsNullOrEmpty(team.Owner)); teamButton.Text = team != null && !string.IsNullOrEmpty(team.Owner) ? team.Accepted ? "BT ekibim" : "Ekip daveti" : team != null && team.Capacity>0 ? "Alt kullanıcı ekle" : "Alt kullanıcılar";
             tooltip.SetToolTip(accountName, signedIn ? accountDisplay : "");
             RenderMaintenance(!InCall && current != null, connected);
             UpdateContactSelection();
@@ -1280,7 +1280,7 @@ namespace Garlavex
         FilePacket PrepareFilePacket()
         {
             if (transfer == null || transfer.State != "transfer") return null;
-            if (!transfer.Outgoing) return receiving == null ? (FilePacket)null : new FilePacket { ID = transfer.ID, Offset = receiving.Position };
+            if (!transfer.Outgoing) return receiving == null ? null : new FilePacket { ID = transfer.ID, Offset = receiving.Position };
             if (sending == null || transfer.Offset >= transfer.Size) return null;
             // The chunk is read and encoded only when the requested offset moves. A resent offset
             // reuses stagedChunk. With 24 KiB chunks, a 10 MiB file takes 427 chunks, and each
@@ -1608,11 +1608,11 @@ namespace Garlavex
         {
             bool supported = current != null && current.MaintenanceSupported;
             bool configured = supported && current.PeerAccountID != 0 && maintenance.ContainsKey(current.PeerAccountID);
-            maintenanceButton.Visible = supported && connected != false && current.IsHost && current.PeerAccountID != 0; maintenanceButton.Enabled = pending == null;
+            maintenanceButton.Visible = supported && connected && current.IsHost && current.PeerAccountID != 0; maintenanceButton.Enabled = pending == null;
             maintenanceButton.Text = configured ? "Bakım parolasını değiştir" : "Bakım parolası belirle";
             maintenanceManage.Visible = ready && maintenance.Count > 0;
             maintenanceManage.Enabled = pending == null;
-            maintenanceConnect.Visible = ready && supported != false && accountDisplay.Length > 0;
+            maintenanceConnect.Visible = ready && supported && accountDisplay.Length > 0;
             maintenanceConnect.Enabled = pending == null;
         }
 
