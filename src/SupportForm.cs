@@ -91,7 +91,7 @@ namespace Garlavex
         readonly Label authorizedEmpty = new Label { Dock = DockStyle.Top, AutoSize = true, ForeColor = Color.FromArgb(83, 99, 116) };
         TableLayoutPanel home;
         string deviceKey;
-        string accountDisplay = "";
+        string accountUsername = "";
         string previousSavedCall;
         string lastLogin;
         bool pauseRemoteInput;
@@ -523,8 +523,8 @@ namespace Garlavex
                 }
                 if (IsAccountAction(action)) {
                     if (action.Action != "signout") RememberLogin(reply.Username);
-                    string suffix = action.Action == "signout" ? "Hesaptan çıkıldı." : action.SigningUp ? "E-posta doğrulandı. Hesabınız oluşturuldu." : "E-posta doğrulandı. Giriş başarılı.";
-                    SetAccountNotice(suffix, false);
+                    string message = action.Action == "signout" ? "Hesaptan çıkıldı." : action.SigningUp ? "E-posta doğrulandı. Hesabınız oluşturuldu." : "E-posta doğrulandı. Giriş başarılı.";
+                    SetAccountNotice(message, false);
                 }
                 // Remote input is replayed only while this side is host, control is both granted
                 // locally and confirmed by the server, and no local dialog has paused input.
@@ -690,10 +690,10 @@ namespace Garlavex
         {
             string oldID = current == null ? null : current.ID;
             string oldToken = token;
-            if (accountDisplay.Length > 0 && !closing) SetAccountNotice("Bağlantı kesildi. Hesap oturumu sona erdi.", true);
+            if (accountUsername.Length > 0 && !closing) SetAccountNotice("Bağlantı kesildi. Hesap oturumu sona erdi.", true);
             generation++; current = null; pending = null; token = null;
             sequence = 0; captureAllowed = inputAllowed = false; screenRetry = false;
-            accountDisplay = ""; accountContacts = new Contact[0]; authorizedContacts = new Contact[0]; team = null; ShowContacts();
+            accountUsername = ""; accountContacts = new Contact[0]; authorizedContacts = new Contact[0]; team = null; ShowContacts();
             ClearFile();
             tileCapture = new TileCapture();
             events.Clear(); ReplaceImage(null); RestoreWindow();
@@ -947,7 +947,7 @@ namespace Garlavex
         void ShowContacts()
         {
             var selected = SelectedContact(); string id = selected == null ? null : selected.ID;
-            bool signedIn = accountDisplay.Length > 0;
+            bool signedIn = accountUsername.Length > 0;
             populating = true;
             try {
                 // A signed-in user sees the account's contacts. A guest sees the local recent
@@ -1011,11 +1011,11 @@ namespace Garlavex
         async Task RenameSaved()
         {
             var selected = SelectedContact(); if (selected == null) return;
-            bool access = activeList == authorized; string signedIn = accountDisplay;
+            bool access = activeList == authorized; string signedIn = accountUsername;
             using (var dialog = new InputDialog("Cihaza isim ver", "Cihaz adı", selected.Name, false, 80)) {
                 // The dialog is modal while polls continue, so an account change or a call that
                 // started in the meantime cancels the rename.
-                if (dialog.ShowDialog(this) != DialogResult.OK || signedIn != accountDisplay || InCall) return;
+                if (dialog.ShowDialog(this) != DialogResult.OK || signedIn != accountUsername || InCall) return;
                 string name = dialog.Value.Trim();
                 if (signedIn.Length > 0) { await AccountContacts(access ? "renameAuthorized" : "renameContact", selected.ID, name); return; }
                 selected.Name = name; SaveRecent(); ShowContacts();
@@ -1025,18 +1025,18 @@ namespace Garlavex
         async Task DeleteSaved()
         {
             var selected = SelectedContact(); if (selected == null || InCall) return;
-            bool access = activeList == authorized; string signedIn = accountDisplay;
+            bool access = activeList == authorized; string signedIn = accountUsername;
             string content = access ? "Bu cihaz bağlantı listenden silinsin ve sana verilmiş etkin izin kaldırılsın mı?" : "Bu cihaz son bağlantılardan silinsin mi?";
             // Button2 makes "No" the default. The account and call are checked again after the
             // prompt, as in RenameSaved.
-            if (MessageBox.Show(this, content, "Cihazı sil", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes || signedIn != accountDisplay || InCall) return;
+            if (MessageBox.Show(this, content, "Cihazı sil", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes || signedIn != accountUsername || InCall) return;
             if (signedIn.Length > 0) { await AccountContacts(access ? "deleteAuthorized" : "deleteContact", selected.ID, null); return; }
             recent.Remove(selected); SaveRecent(); ShowContacts();
         }
 
         void SignIn()
         {
-            if (current == null || InCall || pending != null || accountDisplay.Length > 0) return;
+            if (current == null || InCall || pending != null || accountUsername.Length > 0) return;
             using (var dialog = new InputDialog("EvvaTra hesabı", "E-posta veya kullanıcı adı", ReadLastLogin(), false, 254, true)) {
                 if (dialog.ShowDialog(this) != DialogResult.OK || current == null || InCall || pending != null) return;
                 pending = new Command { Action="emailLoginStart", Username=dialog.Value.Trim(), Password=dialog.Password };
@@ -1067,7 +1067,7 @@ namespace Garlavex
 
         void SignUp()
         {
-            if (current == null || InCall || pending != null || accountDisplay.Length > 0) return;
+            if (current == null || InCall || pending != null || accountUsername.Length > 0) return;
             using (var dialog = new InputDialog("EvvaTra hesabı oluştur", "E-posta", "", false, 254, true, true)) {
                 if (dialog.ShowDialog(this) != DialogResult.OK || current == null || InCall || pending != null) return;
                 pending = new Command { Action="emailSignupStart", Username=dialog.Value.Trim(), SigningUp=true, DisplayName=dialog.DisplayName.Trim(), Password=dialog.Password };
@@ -1082,12 +1082,12 @@ namespace Garlavex
         /// </summary>
         void PromptEmailCode(string challenge, string address, bool signup, int expectedGeneration, string error)
         {
-            if (closing || locked || generation != expectedGeneration || current == null || InCall || pending != null || accountDisplay.Length > 0) return;
+            if (closing || locked || generation != expectedGeneration || current == null || InCall || pending != null || accountUsername.Length > 0) return;
             string message = error ?? "E-postanıza 6 haneli kod gönderildi. Kod 5 dakika geçerlidir.";
             SetAccountNotice(message, error != null); Render(message);
             using (var dialog = new InputDialog(signup ? "E-posta adresinizi doğrulayın" : "Girişi doğrulayın", error == null ? "E-postanıza gelen 6 haneli kod" : "Kod eşleşmedi. 6 haneli kodu tekrar girin.", "", false, 6, false, false, "Doğrula")) {
                 if (dialog.ShowDialog(this) != DialogResult.OK) { if (!closing) SetAccountNotice("E-posta doğrulaması iptal edildi.", false); return; }
-                if (closing || locked || generation != expectedGeneration || current == null || InCall || pending != null || accountDisplay.Length > 0) return;
+                if (closing || locked || generation != expectedGeneration || current == null || InCall || pending != null || accountUsername.Length > 0) return;
                 string code = dialog.Value.Trim(); pending = new Command { Action="emailConfirm", EmailChallenge=challenge, EmailCode=code, EmailAddress=address, SigningUp=signup }; Render("E-posta kodu doğrulanıyor…"); KickPoll();
             }
         }
@@ -1109,8 +1109,8 @@ namespace Garlavex
         void UpdateAccount(Reply reply)
         {
             string next = reply.Username ?? "";
-            if (next == accountDisplay) return;
-            accountDisplay = next; accountContacts = new Contact[0]; authorizedContacts = new Contact[0]; team = null; refreshAfter = DateTime.MinValue; ShowContacts();
+            if (next == accountUsername) return;
+            accountUsername = next; accountContacts = new Contact[0]; authorizedContacts = new Contact[0]; team = null; refreshAfter = DateTime.MinValue; ShowContacts();
         }
 
         /// <summary>
@@ -1121,7 +1121,7 @@ namespace Garlavex
         {
             if ((reply.IsHost && !captureAllowed) || reply.State == "request" || string.IsNullOrEmpty(reply.CallID) || reply.CallID == previousSavedCall || string.IsNullOrEmpty(reply.Peer)) return;
             previousSavedCall = reply.CallID;
-            if (accountDisplay.Length > 0) { RecordAccountContact(reply.Peer); return; }
+            if (accountUsername.Length > 0) { RecordAccountContact(reply.Peer); return; }
             var existing = recent.FirstOrDefault(entry => entry.ID == reply.Peer);
             if (existing != null) recent.Remove(existing); else existing = new Contact { ID = reply.Peer };
             existing.LastSeen = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -1137,7 +1137,7 @@ namespace Garlavex
         /// </summary>
         async Task RefreshContacts()
         {
-            if (InCall || refreshing || current == null || accountDisplay.Length == 0 || DateTime.UtcNow < refreshAfter) return;
+            if (InCall || refreshing || current == null || accountUsername.Length == 0 || DateTime.UtcNow < refreshAfter) return;
             refreshing = true; refreshAfter = DateTime.UtcNow.AddSeconds(6);
             try { await AccountContacts("contacts", null, null); }
             finally { refreshing = false; }
@@ -1150,12 +1150,12 @@ namespace Garlavex
         async Task AccountContacts(string action, string id, string alias, string username = null, string displayName = null, string newPassword = null)
         {
             if (current == null || token == null) return;
-            string signedIn = accountDisplay;
+            string signedIn = accountUsername;
             string previousToken = token;
             try {
                 var reply = await api.Call(new { action = action, id = current.ID, token = previousToken, remoteID = id, alias = alias, username = username, displayName = displayName, newPassword = newPassword });
                 if (action == "teamCreate" && reply.Contacts == null) throw new InvalidOperationException("Alt kullanıcı oluşturmak için Linux sunucusunu güncelleyin.");
-                if (!closing && previousToken == token && signedIn == accountDisplay && reply.Contacts != null) {
+                if (!closing && previousToken == token && signedIn == accountUsername && reply.Contacts != null) {
                     accountContacts = reply.Contacts; authorizedContacts = reply.Authorized ?? new Contact[0]; team = reply.Team;
                     if (action == "teamCreate") SetAccountNotice("Alt kullanıcı oluşturuldu ve ekibe eklendi.", false);
                     ShowContacts(); RenderHome();
@@ -1167,18 +1167,18 @@ namespace Garlavex
 
         void RenderHome()
         {
-            bool connected = InCall && current.State != "request"; bool signedIn = accountDisplay.Length > 0;
+            bool connected = InCall && current.State != "request"; bool signedIn = accountUsername.Length > 0;
             home.Visible = !connected; screen.Visible = connected;
             login.Visible = signup.Visible = !InCall && !signedIn; accountName.Visible = signout.Visible = !InCall && signedIn;
             login.Enabled = signup.Enabled = signout.Enabled = current != null && pending == null;
-            string name = current == null || string.IsNullOrEmpty(current.DisplayName) ? accountDisplay : current.DisplayName;
+            string name = current == null || string.IsNullOrEmpty(current.DisplayName) ? accountUsername : current.DisplayName;
             accountName.Text = ShortAccount(name);
             string plan = team != null && !string.IsNullOrEmpty(team.Plan) ? team.Plan : current == null ? null : current.Plan;
             string badge = plan == "pro1" ? "Pro 1" : plan == "pro2" ? "Pro 2" : plan == "pro3" ? "Pro 3" : "Normal";
             accountState.Text = signedIn ? "Hesap açık · " + name : "Misafir";
             packageBadge.Text = "Paket: " + badge; packageBadge.Visible = !InCall;
             teamButton.Visible = !InCall && signedIn && team != null && (team.Capacity > 0 || (team.Members!=null && team.Members.Length>0) || !string.IsNullOrEmpty(team.Owner)); teamButton.Text = team != null && !string.IsNullOrEmpty(team.Owner) ? team.Accepted ? "BT ekibim" : "Ekip daveti" : team != null && team.Capacity>0 ? "Alt kullanıcı ekle" : "Alt kullanıcılar";
-            tooltip.SetToolTip(accountName, signedIn ? accountDisplay : "");
+            tooltip.SetToolTip(accountName, signedIn ? accountUsername : "");
             RenderMaintenance(!InCall && current != null, connected);
             UpdateContactSelection();
         }
@@ -1389,7 +1389,7 @@ namespace Garlavex
         async Task ManageTeam()
         {
             var info = team; string previousToken = token;
-            if (info == null || accountDisplay.Length == 0 || InCall) return;
+            if (info == null || accountUsername.Length == 0 || InCall) return;
             string action = null, username = null, displayName = null, newPassword = null;
             if (!string.IsNullOrEmpty(info.Owner)) {
                 bool leaving = info.Accepted;
@@ -1409,7 +1409,7 @@ namespace Garlavex
                     action = dialog.Action; username = dialog.Username; displayName = dialog.DisplayName; newPassword = dialog.Password;
                 }
             }
-            if (previousToken != token || InCall || accountDisplay.Length == 0) return;
+            if (previousToken != token || InCall || accountUsername.Length == 0) return;
             await AccountContacts(action, null, null, username, displayName, newPassword);
         }
 
@@ -1508,10 +1508,10 @@ namespace Garlavex
         void ManageMaintenance()
         {
             if (pauseRemoteInput) return;
-            bool authenticated = !InCall && pending == null && current != null;
+            bool canRevoke = !InCall && pending == null && current != null;
             pauseRemoteInput = true;
             try {
-                using (Desktop.LocalActionGuard guard = new Desktop.LocalActionGuard()) using (var manage = new MaintenanceGrantsDialog(maintenance.Values.OrderBy(row => row.Username).ToArray(), authenticated)) {
+                using (Desktop.LocalActionGuard guard = new Desktop.LocalActionGuard()) using (var manage = new MaintenanceGrantsDialog(maintenance.Values.OrderBy(row => row.Username).ToArray(), canRevoke)) {
                     if (manage.ShowDialog(this) != DialogResult.OK || InCall || pending != null || current == null) return;
                     var selected = manage.Selected;
                     if (selected == null || !maintenance.Remove(selected.AccountId)) return;
@@ -1530,15 +1530,15 @@ namespace Garlavex
         /// </summary>
         void RequestMaintenance()
         {
-            if (current == null || InCall || pending != null || token == null || accountDisplay.Length == 0 || !current.MaintenanceSupported) return;
-            var selected = SelectedContact(); string display = NormalizePairing(selected == null ? remoteID.Text : selected.ID);
-            if (!ValidPairing(display)) { SetAccountNotice("Bakım isteği göndermek için karşı ID’yi girin.", true); return; }
-            string signedIn = token;
-            using (var dialog = new MaintenancePasswordDialog("Bakım isteği gönder", FormatPairing(display))) {
+            if (current == null || InCall || pending != null || token == null || accountUsername.Length == 0 || !current.MaintenanceSupported) return;
+            var selected = SelectedContact(); string id = NormalizePairing(selected == null ? remoteID.Text : selected.ID);
+            if (!ValidPairing(id)) { SetAccountNotice("Bakım isteği göndermek için karşı ID’yi girin.", true); return; }
+            string previousToken = token;
+            using (var dialog = new MaintenancePasswordDialog("Bakım isteği gönder", FormatPairing(id))) {
                 // The token snapshot detects a re-registration during the dialog, which would
                 // leave the password tied to a different session.
-                if (dialog.ShowDialog(this) != DialogResult.OK || token != signedIn || InCall || pending != null) return;
-                pending = new Command { Action="maintenanceInvite", ID=display, Password=dialog.Password };
+                if (dialog.ShowDialog(this) != DialogResult.OK || token != previousToken || InCall || pending != null) return;
+                pending = new Command { Action="maintenanceInvite", ID=id, Password=dialog.Password };
                 SetAccountNotice("Bakım isteği gönderiliyor…", false); Render("Bakım isteği gönderiliyor…"); KickPoll();
             }
         }
@@ -1601,7 +1601,7 @@ namespace Garlavex
             // The credential is looked up again after the background check. If the entry was
             // replaced or removed while decrypting, the result is discarded, so a stale row can
             // never approve a session.
-            return valid && maintenance.TryGetValue(reply.PeerAccountID, out var current) && ReferenceEquals(current, row);
+            return valid && maintenance.TryGetValue(reply.PeerAccountID, out var stored) && ReferenceEquals(stored, row);
         }
 
         void RenderMaintenance(bool ready, bool connected)
@@ -1612,7 +1612,7 @@ namespace Garlavex
             maintenanceButton.Text = configured ? "Bakım parolasını değiştir" : "Bakım parolası belirle";
             maintenanceManage.Visible = ready && maintenance.Count > 0;
             maintenanceManage.Enabled = pending == null;
-            maintenanceConnect.Visible = ready && supported && accountDisplay.Length > 0;
+            maintenanceConnect.Visible = ready && supported && accountUsername.Length > 0;
             maintenanceConnect.Enabled = pending == null;
         }
 
