@@ -118,7 +118,7 @@ namespace Garlavex
         readonly Button maintenanceManage = ButtonFor("Bakım izinleri");
         readonly Dictionary<long, MaintenanceCredential> maintenance = new Dictionary<long, MaintenanceCredential>();
         RSACng maintenanceRSA;
-        readonly Version installedVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+        readonly Version installedVersion = Assembly.GetExecutingAssembly().GetName().Version;
         readonly Button updateButton = ButtonFor("Güncelle");
         readonly Button showUpdateFile = ButtonFor("Dosyayı göster");
         readonly Label updateStatus = LabelFor("");
@@ -816,7 +816,7 @@ namespace Garlavex
             home.RowStyles.Add(new RowStyle(SizeType.Absolute, 77)); home.RowStyles.Add(new RowStyle(SizeType.Absolute, 65));
             home.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); home.RowStyles.Add(new RowStyle(SizeType.Absolute, 36));
             var brandIcon = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 0, 10, 7) };
-            using (var stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Quaritia.Logo"))
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Quaritia.Logo"))
             using (var icon = Image.FromStream(stream)) brandIcon.Image = new Bitmap(icon);
             // Kept apart: Mono's PictureBox drops its Image when it is disposed, before brand's Disposed runs.
             var logo = brandIcon.Image;
@@ -1571,7 +1571,7 @@ namespace Garlavex
         /// padding or format failure counts as a mismatch and returns false, not an error. Only
         /// exceptions outside MaintenanceStorageError propagate.
         /// </summary>
-        internal static bool CheckMaintenance(System.Security.Cryptography.RSA rsa, MaintenanceCredential row, string nonce, string proof)
+        internal static bool CheckMaintenance(RSA rsa, MaintenanceCredential row, string nonce, string proof)
         {
             try {
                 byte[] bytes = rsa.Decrypt(Convert.FromBase64String(proof), RSAEncryptionPadding.OaepSHA256);
@@ -1760,7 +1760,7 @@ namespace Garlavex
                 if (!(exception is IOException || exception is InvalidDataException || exception is BadImageFormatException
                     || exception is UnauthorizedAccessException || exception is HttpRequestException
                     || exception is TaskCanceledException || exception is InvalidOperationException
-                    || exception is Win32Exception || exception is System.Security.SecurityException)) throw;
+                    || exception is Win32Exception || exception is SecurityException)) throw;
                 var native = exception as Win32Exception;
                 if (!closing && !IsDisposed)
                     SetUpdateStatus(native == null ? failure : failure + " Windows kodu: " + native.NativeErrorCode);

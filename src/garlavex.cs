@@ -358,7 +358,7 @@ namespace Garlavex
             {
                 if (closing.ElapsedMilliseconds >= 2500)
                     return "Önceki EvvaTra sürümü açık. Sistem tepsisinden Çıkış’ı seçip yeni sürümü tekrar açın.";
-                System.Threading.Thread.Sleep(150);
+                Thread.Sleep(150);
             }
             // Created only after the mutex is owned. The name carries all four version parts, so a
             // newer copy can signal exactly this version.
@@ -599,7 +599,7 @@ namespace Garlavex
                     // still running after 15 s.
                     if (!WaitForPreviousInstance(parentId, helper)) return;
                     DeleteTemporary(helper);
-                    if (File.Exists(helper)) System.Threading.Thread.Sleep(150);
+                    if (File.Exists(helper)) Thread.Sleep(150);
                 }
             });
         }
